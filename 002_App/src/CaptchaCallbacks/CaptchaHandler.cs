@@ -1,0 +1,7 @@
+namespace CaptchaCallbacks
+{
+    /// <summary>
+    /// Called with the CaptchaItem that needs handling.
+    /// </summary>
+    internal delegate void CaptchaHandler(Torvobex.CaptchaItem down);
+}
