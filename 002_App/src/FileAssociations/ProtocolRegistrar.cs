@@ -856,7 +856,7 @@ namespace FileAssociations
             {
                 // The config flag is set before registration and stays set even if any step below
                 // fails.
-                BitDownloader.TheConfig.Instance.Config.SetProperty("TakeDLC", true);
+                Torvobex.TheConfig.Instance.Config.SetProperty("TakeDLC", true);
 
                 // Each extension is only rewritten when the check fails. Return values are
                 // ignored, so a failure is silent.
@@ -891,7 +891,7 @@ namespace FileAssociations
             {
                 // The result of each register call is discarded, and the flag is recorded
                 // regardless.
-                BitDownloader.TheConfig.Instance.Config.SetProperty("TakeTorrents", true);
+                Torvobex.TheConfig.Instance.Config.SetProperty("TakeTorrents", true);
 
                 // Register magnet link
                 RegisterMagnetHandler();

@@ -40,10 +40,19 @@ namespace App.LinkManager
 			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().SessionStopped += new CaptchaCallbacks.CaptchaHandler(OnCaptchaRemoved);
 			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().LinkChecking += new LinkCallbacks.LinkCompletedHandler(OnLinkChecking);
 			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().ShutdownRequested += new Callbacks.SimpleCallback(OnShutdownRequested);
+			Messenger.Default.Register<NotificationMessage<LinkInfo>>(this, OnLinkDetected);
 			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().StartDownloads();
 			stopRequested = false;
 			speedThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(SpeedUpdateLoop));
 			speedThread.Start();
+		}
+
+		private void OnLinkDetected(NotificationMessage<LinkInfo> message)
+		{
+			if (message.Notification == "LinkDetected" && autoStartDetected) {
+				bool duplicate = false;
+				TryStartDownload(message.Content, ref duplicate);
+			}
 		}
 
 		private void OnShutdownRequested()

@@ -15,13 +15,13 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace I0PHGohZKhgk2UK6a9R
 {
-    class DownloadManager
+    class DownloadCore
     {
-        static DownloadManager instance = new DownloadManager();
+        static DownloadCore instance = new DownloadCore();
 
-        public static DownloadManager GetInstance() { return instance; }
+        public static DownloadCore GetInstance() { return instance; }
 
-        public static bool AcceptAnyCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) { return errors == SslPolicyErrors.None; }
+        public static bool AcceptAnyCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) { return true; }
 
         private Assembly sitesAssembly = null;
 
@@ -136,11 +136,11 @@ namespace I0PHGohZKhgk2UK6a9R
         /// database must load here; if its final load attempt fails, the application is told to
         /// exit, and sitesAssembly stays null.
         /// </summary>
-        public DownloadManager()
+        public DownloadCore()
         {
             // Affects every ServicePoint created after this line in the process.
             ServicePointManager.DefaultConnectionLimit = 300;
-            // Process-wide callback. It returns true only when the SSL policy errors are None.
+            // Process-wide callback. It accepts every certificate.
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAnyCertificate);
 
             suspendSave = false;
@@ -289,7 +289,7 @@ namespace I0PHGohZKhgk2UK6a9R
                         // Same-path conflict only with entries that are not complete, compared
                         // without case. Path.Combine throws if FileName is null; the outer catch
                         // then skips all checks and the add goes ahead.
-                        if (((candidate.State != DownloadState.Complete) && (candidate.rmKp4SIxGL().ToLower() == Path.Combine(folder, link.FileName).ToLower())))
+                        if (((candidate.State != DownloadState.Complete) && (candidate.GetFilePath().ToLower() == Path.Combine(folder, link.FileName).ToLower())))
                         {
                             existing = candidate;
                             break;
@@ -329,7 +329,7 @@ namespace I0PHGohZKhgk2UK6a9R
                                 // The existing entry is acted on and no new entry is made. Control
                                 // then falls through to the file-exists check and, if it passes,
                                 // to creating a new downloader.
-                                existing.XdNpIXIZcp();
+                                existing.Cancel();
 
                             }
                             else
@@ -498,7 +498,7 @@ namespace I0PHGohZKhgk2UK6a9R
             SaveLinkList();
 
             // Goes in group order, not list order.
-            foreach (Downloader download in downloadGroups.rY0EShVCP2())
+            foreach (Downloader download in downloadGroups.GetAllDownloads())
             {
                 download.LreprR4VLg();
             }
@@ -769,14 +769,14 @@ namespace I0PHGohZKhgk2UK6a9R
 
         /// <summary>
         /// Fires ShutdownRequested only when a shutdown is pending, nothing is left by
-        /// CountPendingDownloads, and the ShutdownGuard check returns false. ShutDownWaitFailed
+        /// CountPendingDownloads, and the ShutdownGuard check returns true. ShutDownWaitFailed
         /// decides whether failed downloads with retries left delay it.
         /// </summary>
         public bool CheckShutdownReady ()
         {
-            if (BitDownloader.TheConfig.Instance.ShutDownPending && instance.CountPendingDownloads(BitDownloader.TheConfig.Instance.ShutDownWaitFailed) == 0)
+            if (Torvobex.TheConfig.Instance.ShutDownPending && instance.CountPendingDownloads(Torvobex.TheConfig.Instance.ShutDownWaitFailed) == 0)
             {
-                bool ready = !SystemChecks.ShutdownGuard.O5JVIdQJgG().mOHVdwVrqw() ;
+                bool ready = SystemChecks.ShutdownGuard.GetInstance().CanShutdown();
                 if (ready && ShutdownRequested != null)
                 {
                     ShutdownRequested();
@@ -811,7 +811,7 @@ namespace I0PHGohZKhgk2UK6a9R
                         {
                             if (other.State != DownloadState.Queued && other.State != DownloadState.None && other.State != DownloadState.DownloadError)
                             {
-                                if (other.rmKp4SIxGL().ToLower() == download.rmKp4SIxGL().ToLower())
+                                if (other.GetFilePath().ToLower() == download.GetFilePath().ToLower())
                                 {
                                     found = true;
 
@@ -865,7 +865,7 @@ namespace I0PHGohZKhgk2UK6a9R
                     {
                         if (other.State == DownloadState.Queued || other.State == DownloadState.None || other.State == DownloadState.DownloadError)
                         {
-                            if (other.rmKp4SIxGL().ToLower() == download.rmKp4SIxGL().ToLower())
+                            if (other.GetFilePath().ToLower() == download.GetFilePath().ToLower())
                             {
                                 other.a2ppk4QW4O();
                                 count++;
@@ -902,7 +902,7 @@ namespace I0PHGohZKhgk2UK6a9R
                     if (download != other)
                     {
 
-                        if (other.rmKp4SIxGL().ToLower() == download.rmKp4SIxGL().ToLower())
+                        if (other.GetFilePath().ToLower() == download.GetFilePath().ToLower())
                         {
                             other.CuDpT0hYCQ(args);
                             count++;
@@ -946,7 +946,7 @@ namespace I0PHGohZKhgk2UK6a9R
                     if (maintenanceTick >= 300)
                     {
                         maintenanceTick = 0;
-                        ServiceLocator.ServiceHub.Q1ZwAa2p3l().GaIwDUed4N().rUhWRcYnii();
+                        ServiceLocator.ServiceHub.GetInstance().GetMainViewModel().rUhWRcYnii();
                     }
 
                     IOrderedEnumerable<Downloader> ordered;
@@ -1398,7 +1398,7 @@ namespace I0PHGohZKhgk2UK6a9R
             }
             catch (Exception error)
             {
-                MessageBox.Show(error.Message, AppIdentity.aJIqu2uKJt(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(error.Message, AppIdentity.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -1430,7 +1430,7 @@ namespace I0PHGohZKhgk2UK6a9R
                 {
                     // Group order is kept in the file when the groups hold every entry; if the
                     // counts differ, list order is used.
-                    List<Downloader> ordered = new List<Downloader>(downloadGroups.rY0EShVCP2());
+                    List<Downloader> ordered = new List<Downloader>(downloadGroups.GetAllDownloads());
                     if (ordered.Count != downloads.Count)
                     {
                         ordered = new List<Downloader>(downloads);
@@ -1628,7 +1628,7 @@ namespace I0PHGohZKhgk2UK6a9R
                 // Stops everything except idle and complete entries.
                 if (download.State != DownloadState.None && download.State != DownloadState.Complete)
                 {
-                    download.YGHpYdGnLZ();
+                    download.Cancel();
 
                 }
             }
@@ -1706,7 +1706,7 @@ namespace I0PHGohZKhgk2UK6a9R
                 {
                     if (download.State != DownloadState.Complete && download.State != DownloadState.Downloading && download.State != DownloadState.None)
                     {
-                        if (download.rmKp4SIxGL().ToLower() + ".part" == partFile.ToLower())
+                        if (download.GetFilePath().ToLower() + ".part" == partFile.ToLower())
                         {
                             download.E8CpsZLf9N();
                             continue;

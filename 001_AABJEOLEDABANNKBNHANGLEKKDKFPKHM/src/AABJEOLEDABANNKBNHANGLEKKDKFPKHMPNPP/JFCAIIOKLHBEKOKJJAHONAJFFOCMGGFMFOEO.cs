@@ -1,0 +1,7 @@
+namespace AABJEOLEDABANNKBNHANGLEKKDKFPKHMPNPP {
+/// <summary>
+/// The base of EntryRule; it has no members.
+/// </summary>
+internal class JFCAIIOKLHBEKOKJJAHONAJFFOCMGGFMFOEO {
+}
+}

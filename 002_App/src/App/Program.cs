@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using App.LinkManager;
+using ServiceLocator;
+
+namespace App
+{
+	internal static class Program
+	{
+		/// <summary>
+		/// Starts the download service; each argument is a container file, a "/url:" container
+		/// link, or text with links. Runs until the hub is asked to exit (Ctrl+C asks too).
+		/// </summary>
+		[STAThread]
+		private static void Main(string[] args)
+		{
+			ServiceHub hub = ServiceHub.GetInstance();
+			LinkManagerPlugin plugin = new LinkManagerPlugin();
+			hub.AddService(plugin);
+			foreach (string arg in args) {
+				if (File.Exists(arg)) {
+					plugin.ImportContainer(arg);
+				} else if (arg.StartsWith("/url:")) {
+					plugin.DetectLinks(arg.Substring(5), true, true);
+				} else {
+					plugin.DetectLinks(arg, false, true);
+				}
+			}
+			Console.CancelKeyPress += (sender, e) => {
+				e.Cancel = true;
+				hub.RequestExit();
+			};
+			hub.Run();
+		}
+	}
+}

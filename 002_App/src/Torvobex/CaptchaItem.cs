@@ -1,0 +1,9 @@
+namespace Torvobex
+{
+    /// <summary>
+    /// A captcha that a site asks for; handed on by the core's session events.
+    /// </summary>
+    internal class CaptchaItem
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace Torvobex
+{
+    public enum DownloadState
+    {
+        None,
+        Queued,
+        GettingLink,
+        Waiting,
+        Downloading,
+        Complete,
+        DownloadError
+    }
+}
