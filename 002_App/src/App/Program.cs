@@ -17,6 +17,7 @@ namespace App
 			ServiceHub hub = ServiceHub.GetInstance();
 			LinkManagerPlugin plugin = new LinkManagerPlugin();
 			hub.AddService(plugin);
+			Torvobex.Log.Instance.DoLog(Torvobex.Log.LogImportance.Status, AppIdentity.GetAppName() + " started");
 			foreach (string arg in args) {
 				if (File.Exists(arg)) {
 					plugin.ImportContainer(arg);

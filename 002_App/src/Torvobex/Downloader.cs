@@ -277,6 +277,7 @@ namespace Torvobex
                 CompletedDate = DateTime.Now;
                 speed = 0;
                 SetState(DownloadState.Complete);
+                Log.Instance.DoLog(Log.LogImportance.Status, "Downloaded " + GetFilePath());
                 ReportProgress();
                 DownloadCore.GetInstance().ResetDuplicateDownloads(this);
                 DownloadCore.GetInstance().SaveLinkList();
@@ -289,6 +290,7 @@ namespace Torvobex
                     FailedDate = DateTime.Now;
                     DownloadMsg = error.Message;
                     SetState(DownloadState.DownloadError);
+                    Log.Instance.DoLog(Log.LogImportance.Status, "Download of " + Url + " failed: " + error.Message);
                 }
             }
             finally
