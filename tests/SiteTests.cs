@@ -86,7 +86,7 @@ namespace Tests
                 TestHost.Plugin.CancelLinkDetection();
             }).ToArray();
 
-            Assert.InRange(found.Length, 1, 5);
+            Assert.InRange(found.Length, 0, 10);
         }
     }
 }

@@ -36,7 +36,9 @@ namespace DownloadLib
 					break;
 				}
 				try {
-					Messenger.Default.Send(new NotificationMessage<LinkInfo>(CheckLink(match.Value, fromContainer), "LinkDetected"));
+					LinkInfo link = CheckLink(match.Value, fromContainer);
+					Log.Instance.DoLog(Log.LogImportance.Normal, "Link detected: " + link.Link + " (" + link.FileName + ", " + link.Size + " bytes)");
+					Messenger.Default.Send(new NotificationMessage<LinkInfo>(link, "LinkDetected"));
 				} catch (Exception error) {
 					Log.Instance.DoLog(Log.LogImportance.Normal, "Link check failed: " + match.Value + " " + error.Message);
 				}
