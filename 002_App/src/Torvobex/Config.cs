@@ -29,7 +29,10 @@ namespace Torvobex
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppIdentity.GetAppName()); }
         }
 
-        private static Dictionary<string, string> ReadFile(string path)
+        /// <summary>
+        /// The key=value lines of a file; none when it is missing.
+        /// </summary>
+        internal static Dictionary<string, string> ReadFile(string path)
         {
             Dictionary<string, string> values = new Dictionary<string, string>();
             if (File.Exists(path))

@@ -45,10 +45,7 @@ namespace Torvobex
                 State = link.DownloadState;
                 AddedDate = link.AddedDate;
                 CompletedDate = link.CompletedDate;
-                if (File.Exists(GetFilePath() + ".part"))
-                {
-                    received = new FileInfo(GetFilePath() + ".part").Length;
-                }
+                received = PartFileLength();
             }
             else
             {
@@ -189,6 +186,12 @@ namespace Torvobex
             DownloadCore.GetInstance().RaiseDownloadUpdated(this);
         }
 
+        private long PartFileLength()
+        {
+            string partFile = GetFilePath() + ".part";
+            return File.Exists(partFile) ? new FileInfo(partFile).Length : 0;
+        }
+
         private void SetState(DownloadState state)
         {
             State = state;
@@ -222,7 +225,7 @@ namespace Torvobex
             try
             {
                 Directory.CreateDirectory(Incomingfolder);
-                long offset = File.Exists(partFile) ? new FileInfo(partFile).Length : 0;
+                long offset = PartFileLength();
                 request = WebRequest.Create(Url);
                 if (offset > 0 && request is HttpWebRequest)
                 {

@@ -11,7 +11,7 @@ namespace Torvobex
     {
         static Translations english;
 
-        private Dictionary<string, string> texts = new Dictionary<string, string>();
+        private Dictionary<string, string> texts;
 
         /// <summary>
         /// Returns the English table, read on first use.
@@ -21,14 +21,7 @@ namespace Torvobex
             if (english == null)
             {
                 Translations table = new Translations();
-                foreach (string line in File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "en.lng")))
-                {
-                    int split = line.IndexOf('=');
-                    if (split > 0)
-                    {
-                        table.texts[line.Substring(0, split)] = line.Substring(split + 1);
-                    }
-                }
+                table.texts = Config.ReadFile(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "en.lng"));
                 english = table;
             }
             return english;

@@ -16,13 +16,15 @@ namespace BitDownloader.Model
 		public DownloadItemDirect(Downloader downloader)
 		{
 			NativeDownloader = downloader;
-			UID = downloader.UID;
 			Update(downloader);
 		}
 
 		public Downloader NativeDownloader { get; private set; }
 
-		public string UID { get; private set; }
+		public string UID
+		{
+			get { return NativeDownloader.UID; }
+		}
 
 		public string FileName
 		{
