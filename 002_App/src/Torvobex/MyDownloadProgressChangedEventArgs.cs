@@ -16,10 +16,5 @@ namespace Torvobex
         public long BytesReceived { get; private set; }
 
         public long TotalBytesToReceive { get; private set; }
-
-        public int ProgressPercentage
-        {
-            get { return TotalBytesToReceive > 0 ? (int)(BytesReceived * 100 / TotalBytesToReceive) : 0; }
-        }
     }
 }
