@@ -80,6 +80,62 @@ namespace Tests
         }
 
         [Fact]
+        public void StartWithoutSitesDatabaseEndsAfterTellingTheUser()
+        {
+            string bin = Path.GetDirectoryName(typeof(ServiceHub).Assembly.Location);
+            string copy = Path.Combine(TestHost.Home, "nodatabase");
+            Directory.CreateDirectory(copy);
+            foreach (string file in Directory.GetFiles(bin))
+            {
+                if (Path.GetFileName(file) != "sigdb3.dfx")
+                {
+                    File.Copy(file, Path.Combine(copy, Path.GetFileName(file)), true);
+                }
+            }
+            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ApplicationBase = copy;
+            AppDomain program = AppDomain.CreateDomain("nodatabase", null, setup);
+            try
+            {
+                program.DoCallBack(RunProgramWithoutSitesDatabase);
+                Assert.Equal(true, program.GetData("ended"));
+                Assert.Null(program.GetData("error"));
+            }
+            finally
+            {
+                AppDomain.Unload(program);
+            }
+        }
+
+        private static void RunProgramWithoutSitesDatabase()
+        {
+            Thread user = new Thread(() =>
+            {
+                while (Application.OpenForms.Count == 0)
+                {
+                    Thread.Sleep(100);
+                }
+                Form box = Application.OpenForms[0];
+                box.Invoke(new MethodInvoker(box.Close));
+            });
+            user.IsBackground = true;
+            user.Start();
+            Thread run = new Thread(() =>
+            {
+                try
+                {
+                    typeof(ServiceHub).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+                }
+                catch (Exception error)
+                {
+                    AppDomain.CurrentDomain.SetData("error", error.ToString());
+                }
+            });
+            run.Start();
+            AppDomain.CurrentDomain.SetData("ended", run.Join(30000));
+        }
+
+        [Fact]
         public void DecryptingDownloadBlocksStoppingAndShutdown()
         {
             List<Downloader> downloads = (List<Downloader>)typeof(DownloadCore).GetField("downloads", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TestHost.Core);

@@ -35,13 +35,14 @@ namespace FileAssociations
                 subkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes",true);
                 subkey2 = subkey.OpenSubKey(@"magnet\shell\open\command", false);
 
-                // Checking the association has a side effect: if the command key is missing, it
-                // gets created empty, and the check then returns false.
+                // A missing command key means no handler.
                 if (subkey2 == null)
-                    subkey2 = subkey.CreateSubKey(@"magnet\shell\open\command");
+                {
+                    subkey.Close();
+                    return false;
+                }
 
-                // The default value is read as "", which stands for the key's unnamed value. It is
-                // null when the key was just created.
+                // The default value is read as "", which stands for the key's unnamed value.
                 string val = (string)subkey2.GetValue("");
 
                 if (subkey2 != null)
@@ -103,6 +104,7 @@ namespace FileAssociations
 
                 if (subkey1 == null)
                 {
+                    subkey2.Close();
                     return false;
                 }
 
@@ -192,6 +194,7 @@ namespace FileAssociations
 
                 if (subkey1 == null)
                 {
+                    subkey.Close();
                     return false;
                 }
 
@@ -594,12 +597,14 @@ namespace FileAssociations
             {
                 RegistryKey Root = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes", true);
 
-                // The key is opened read-only, but falls back to CreateSubKey, so the check can
-                // leave an empty command key behind.
+                // A missing command key means no handler.
                 subkey = Root.OpenSubKey(container + @"\shell\open\command", false);
 
                 if (subkey == null)
-                    subkey = Root.CreateSubKey(container + @"\shell\open\command");
+                {
+                    Root.Close();
+                    return false;
+                }
 
                 string val = (string)subkey.GetValue("");
 
@@ -724,6 +729,7 @@ namespace FileAssociations
 
                 if (subkey1 == null)
                 {
+                    subkey2.Close();
                     return false;
                 }
 

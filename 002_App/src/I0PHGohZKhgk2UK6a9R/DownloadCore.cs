@@ -153,6 +153,10 @@ namespace I0PHGohZKhgk2UK6a9R
             captchaForms = new Dictionary<Downloader, Form>();
 
             LoadSitesAssembly();
+            if (sitesAssembly == null)
+            {
+                return;
+            }
 
             Type sitesType = sitesAssembly.GetType("DownloadLib.DownloadSites");
             // CreateInstance returns null when the type is absent; DownloadSites then stays null
@@ -326,9 +330,9 @@ namespace I0PHGohZKhgk2UK6a9R
                             }
                             if (useExisting)
                             {
-                                // The existing entry is acted on and no new entry is made. Control
-                                // then falls through to the file-exists check and, if it passes,
-                                // to creating a new downloader.
+                                // The listed entry is stopped (the handler's cancelOther) and stays
+                                // listed. Control then falls through to the file-exists check and,
+                                // if it passes, to creating the new downloader.
                                 existing.Cancel();
 
                             }
@@ -1594,8 +1598,11 @@ namespace I0PHGohZKhgk2UK6a9R
 
         public void RegroupDownloads(Torvobex.GroupBy groupBy)
         {
-            // Copies the list without taking the lock.
-            List<Downloader> snapshot = new List<Downloader>(downloads);
+            List<Downloader> snapshot;
+            lock (downloads)
+            {
+                snapshot = new List<Downloader>(downloads);
+            }
             instance.downloadGroups.T79EyLZWv9(snapshot, groupBy);
         }
 

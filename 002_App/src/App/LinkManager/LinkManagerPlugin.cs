@@ -19,7 +19,7 @@ namespace App.LinkManager
 		private List<string> pendingSelectLinks;
 		private bool autoStartDetected;
 		private System.Threading.Thread speedThread;
-		private bool stopRequested;
+		private volatile bool stopRequested;
 		internal ulong GetSigVersion()
 		{
 			return I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().GetSigVersion();
