@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using I0PHGohZKhgk2UK6a9R;
+using Core;
 using Torvobex;
 using Xunit;
 

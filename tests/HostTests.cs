@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using App.LinkManager;
 using BitDownloader.Model;
 using Fenlelor.UI;
-using I0PHGohZKhgk2UK6a9R;
+using Core;
 using ServiceLocator;
 using SystemChecks;
 using Torvobex;

@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using App.LinkManager;
 using GalaSoft.MvvmLight.Messaging;
-using I0PHGohZKhgk2UK6a9R;
+using Core;
 using ServiceLocator;
 using Torvobex;
 using Xunit;

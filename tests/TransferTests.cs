@@ -115,7 +115,7 @@ namespace Tests
         [Fact]
         public void LookupsFindTheirEntries()
         {
-            I0PHGohZKhgk2UK6a9R.DownloadCore core = new I0PHGohZKhgk2UK6a9R.DownloadCore();
+            Core.DownloadCore core = new Core.DownloadCore();
             string url = "http://127.0.0.1:1/lookup-entry.bin";
             string part = Path.Combine(TestHost.Incoming, "lookup-entry.bin.part");
             Directory.CreateDirectory(TestHost.Incoming);

@@ -15,7 +15,7 @@ namespace App
 		private static void Main(string[] args)
 		{
 			// Without its sites database the core has told the user and asked the program to exit.
-			if (I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadSites == null) {
+			if (Core.DownloadCore.GetInstance().DownloadSites == null) {
 				return;
 			}
 			ServiceHub hub = ServiceHub.GetInstance();

@@ -4,7 +4,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web;
-using I0PHGohZKhgk2UK6a9R;
+using Core;
 
 namespace Torvobex
 {

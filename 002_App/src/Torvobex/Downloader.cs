@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Threading;
-using I0PHGohZKhgk2UK6a9R;
+using Core;
 
 namespace Torvobex
 {

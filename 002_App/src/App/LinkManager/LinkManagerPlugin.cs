@@ -22,7 +22,7 @@ namespace App.LinkManager
 		private volatile bool stopRequested;
 		internal ulong GetSigVersion()
 		{
-			return I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().GetSigVersion();
+			return Core.DownloadCore.GetInstance().GetSigVersion();
 		}
 		public LinkManagerPlugin()
 		{
@@ -33,15 +33,15 @@ namespace App.LinkManager
 		{
 			// Handlers are attached before StartDownloads so that events raised by starting
 			// downloads are received.
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadAdded += new CoreEvents.DownloaderEventHandler(OnDownloadAdded);
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadUpdated += new CoreEvents.DownloaderEventHandler(OnDownloadUpdated);
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadRemoved += new CoreEvents.DownloaderEventHandler(OnDownloadRemoved);
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().SessionStarted += new CaptchaCallbacks.CaptchaHandler(OnNewCaptcha);
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().SessionStopped += new CaptchaCallbacks.CaptchaHandler(OnCaptchaRemoved);
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().LinkChecking += new LinkCallbacks.LinkCompletedHandler(OnLinkChecking);
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().ShutdownRequested += new Callbacks.SimpleCallback(OnShutdownRequested);
+			Core.DownloadCore.GetInstance().DownloadAdded += new CoreEvents.DownloaderEventHandler(OnDownloadAdded);
+			Core.DownloadCore.GetInstance().DownloadUpdated += new CoreEvents.DownloaderEventHandler(OnDownloadUpdated);
+			Core.DownloadCore.GetInstance().DownloadRemoved += new CoreEvents.DownloaderEventHandler(OnDownloadRemoved);
+			Core.DownloadCore.GetInstance().SessionStarted += new CaptchaCallbacks.CaptchaHandler(OnNewCaptcha);
+			Core.DownloadCore.GetInstance().SessionStopped += new CaptchaCallbacks.CaptchaHandler(OnCaptchaRemoved);
+			Core.DownloadCore.GetInstance().LinkChecking += new LinkCallbacks.LinkCompletedHandler(OnLinkChecking);
+			Core.DownloadCore.GetInstance().ShutdownRequested += new Callbacks.SimpleCallback(OnShutdownRequested);
 			Messenger.Default.Register<NotificationMessage<LinkInfo>>(this, OnLinkDetected);
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().StartDownloads();
+			Core.DownloadCore.GetInstance().StartDownloads();
 			stopRequested = false;
 			speedThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(SpeedUpdateLoop));
 			speedThread.Start();
@@ -65,7 +65,7 @@ namespace App.LinkManager
 			while (!stopRequested) {
 				// The speed is scaled by 1000 and truncated to int, so a GetCurrentSpeed() of 1.5
 				// is shown as 1500.
-				ServiceLocator.ServiceHub.GetInstance().GetMainViewModel().UpdateDirectDownloadSpeed(( int )(I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().GetCurrentSpeed() * 1000d));
+				ServiceLocator.ServiceHub.GetInstance().GetMainViewModel().UpdateDirectDownloadSpeed(( int )(Core.DownloadCore.GetInstance().GetCurrentSpeed() * 1000d));
 				// The loop polls every 500 ms, so it can run for up to one more sleep after
 				// stopRequested is set.
 				System.Threading.Thread.Sleep(500);
@@ -117,12 +117,12 @@ namespace App.LinkManager
 			Messenger.Default.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage("LinkDetectionStarted"));
 			// Each call overwrites the auto-start flag from earlier detections.
 			autoStartDetected = autoStart;
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadSites.CheckLinks(links, fromContainer);
+			Core.DownloadCore.GetInstance().DownloadSites.CheckLinks(links, fromContainer);
 		}
 
 		public void CancelLinkDetection()
 		{
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadSites.CancelSearch();
+			Core.DownloadCore.GetInstance().DownloadSites.CancelSearch();
 		}
 
 		public override void StopService()
@@ -130,14 +130,14 @@ namespace App.LinkManager
 			// The speed loop exits at its next check. StartService clears this flag before it
 			// starts a new thread.
 			stopRequested = true;
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().StopDownloads();
+			Core.DownloadCore.GetInstance().StopDownloads();
 		}
 
 		internal void MoveDownloadUp(DownloadItemDirect item)
 		{
 			// A failed move is ignored and the order is left as it was.
 			try {
-				I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.Up);
+				Core.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.Up);
 			} catch {
 			}
 		}
@@ -145,7 +145,7 @@ namespace App.LinkManager
 		internal void MoveDownloadDown(DownloadItemDirect item)
 		{
 			try {
-				I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.Down);
+				Core.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.Down);
 			} catch {
 			}
 		}
@@ -153,7 +153,7 @@ namespace App.LinkManager
 		internal void MoveDownloadToFirst(DownloadItemDirect item)
 		{
 			try {
-				I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.First);
+				Core.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.First);
 			} catch {
 			}
 		}
@@ -161,7 +161,7 @@ namespace App.LinkManager
 		internal void MoveDownloadToLast(DownloadItemDirect item)
 		{
 			try {
-				I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.Last);
+				Core.DownloadCore.GetInstance().downloadGroups.Move(item.NativeDownloader, MoveDirection.Last);
 			} catch {
 			}
 		}
@@ -176,7 +176,7 @@ namespace App.LinkManager
 			if (TheConfig.Instance.Config.GetBool("TOS_" + link.Type, false)) {
 				return true;
 			}
-			Downloader downloader = I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadSites.GetDownloaderFor(link, false);
+			Downloader downloader = Core.DownloadCore.GetInstance().DownloadSites.GetDownloaderFor(link, false);
 			// A link with no downloader, or a downloader with no terms link, counts as accepted.
 			if (downloader == null) {
 				return true;
@@ -206,7 +206,7 @@ namespace App.LinkManager
 				// the event is raised during that call.
 				pendingSelectLinks.Add(link.Link);
 			}
-			Downloader downloader = I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().AddDownload(link, false, false, ref duplicate);
+			Downloader downloader = Core.DownloadCore.GetInstance().AddDownload(link, false, false, ref duplicate);
 			if (downloader != null) {
 				downloader.Password = link.Password;
 			}
@@ -221,7 +221,7 @@ namespace App.LinkManager
 		public void ImportContainer(string path)
 		{
 			string password = "";
-			List<string> links = I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadSites.DecodeContainer(path, ref password);
+			List<string> links = Core.DownloadCore.GetInstance().DownloadSites.DecodeContainer(path, ref password);
 			if (links != null && links.Count > 0) {
 				// Decoded links are joined one per line and detected as container links with
 				// auto-start on.
@@ -236,7 +236,7 @@ namespace App.LinkManager
 
 		public bool PreDetect(string text)
 		{
-			return I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().DownloadSites.PredetectLinks(text);
+			return Core.DownloadCore.GetInstance().DownloadSites.PredetectLinks(text);
 		}
 
 		public void HandleCompletedDownload(Downloader downloader, bool deleteFile)
@@ -249,23 +249,23 @@ namespace App.LinkManager
 			if (deleteFile) {
 				// Any exception is swallowed. If RemoveDownload throws, the file is not deleted.
 				try {
-					I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().RemoveDownload(downloader);
+					Core.DownloadCore.GetInstance().RemoveDownload(downloader);
 					System.IO.File.Delete(downloader.GetFilePath());
 				} catch {
 				}
 			} else {
-				I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().RemoveDownload(downloader);
+				Core.DownloadCore.GetInstance().RemoveDownload(downloader);
 			}
 		}
 
 		public SortedDictionary<string, KeyValuePair<string, int>> GetSiteNames(bool includeFree, bool includeVideo, bool includeUnrestrict = true)
 		{
-			return I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().GetSiteNames(includeFree, includeVideo, includeUnrestrict);
+			return Core.DownloadCore.GetInstance().GetSiteNames(includeFree, includeVideo, includeUnrestrict);
 		}
 
 		public override void ResumeService()
 		{
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().RefreshSettings();
+			Core.DownloadCore.GetInstance().RefreshSettings();
 		}
 
 		internal void RemoveCompletedDownloads(bool removeFiles, bool removeVideos)
@@ -273,7 +273,7 @@ namespace App.LinkManager
 			// Matches are collected first and removed afterwards, so the download collection is
 			// not changed while it is being enumerated.
 			List<Downloader> completed = new List<Downloader>();
-			foreach (Downloader downloader in I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().downloadGroups.GetAllDownloads()) {
+			foreach (Downloader downloader in Core.DownloadCore.GetInstance().downloadGroups.GetAllDownloads()) {
 				if (downloader.State == DownloadState.Complete) {
 					// Online videos and ordinary files are each removed only when their own flag
 					// is set.
@@ -285,7 +285,7 @@ namespace App.LinkManager
 				}
 			}
 			foreach (Downloader downloader in completed) {
-				I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().RemoveDownload(downloader);
+				Core.DownloadCore.GetInstance().RemoveDownload(downloader);
 			}
 		}
 
@@ -294,7 +294,7 @@ namespace App.LinkManager
 			bool blocked;
 			// With no pending downloads, exit depends on ShutdownGuard. With pending downloads,
 			// this returns true.
-			if (I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().CountPendingDownloads(force) == 0) {
+			if (Core.DownloadCore.GetInstance().CountPendingDownloads(force) == 0) {
 				blocked = !SystemChecks.ShutdownGuard.GetInstance().CanShutdown();
 			} else {
 				blocked = false;
@@ -305,7 +305,7 @@ namespace App.LinkManager
 		public override bool CanStop()
 		{
 			// Stopping is refused while any download is decrypting.
-			return !I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().HasDecryptingDownloads();
+			return !Core.DownloadCore.GetInstance().HasDecryptingDownloads();
 		}
 	}
 }

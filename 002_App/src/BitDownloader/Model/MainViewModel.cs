@@ -28,7 +28,7 @@ namespace BitDownloader.Model
 		/// </summary>
 		public void rUhWRcYnii()
 		{
-			I0PHGohZKhgk2UK6a9R.DownloadCore.GetInstance().CheckShutdownReady();
+			Core.DownloadCore.GetInstance().CheckShutdownReady();
 		}
 	}
 }

@@ -13,7 +13,7 @@ using System.Xml;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 
-namespace I0PHGohZKhgk2UK6a9R
+namespace Core
 {
     class DownloadCore
     {
