@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using BitDownloader.Model;
-using TfM1eLYuaYSEMS8hfNX;
+using Services;
 
 namespace ServiceLocator
 {

@@ -1,5 +1,5 @@
 using ServiceLocator;
-using TfM1eLYuaYSEMS8hfNX;
+using Services;
 
 namespace SystemChecks
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GalaSoft.MvvmLight.Messaging;
-using TfM1eLYuaYSEMS8hfNX;
+using Services;
 using CaptchaCallbacks;
 using BitDownloader;
 using BitDownloader.Model;

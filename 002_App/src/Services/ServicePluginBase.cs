@@ -1,4 +1,4 @@
-namespace TfM1eLYuaYSEMS8hfNX
+namespace Services
 {
 	/// <summary>
 	/// A service of the program's hub: started, stopped and resumed by it, and asked whether
