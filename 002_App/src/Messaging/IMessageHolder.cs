@@ -1,4 +1,4 @@
-namespace Messaging2
+namespace Messaging
 {
     /// <summary>
     /// Offers the message both as a property and as get/set methods.
