@@ -45,7 +45,7 @@ namespace Tests
             Assert.Equal(2, loaded.Length);
             Downloader first = loaded[0];
             Assert.Equal(new object[] { link.Link, "name.bin", "/tmp/folder", 1234UL, "Http", "secret", "http://page", 4, "films", true, DownloadState.Queued },
-                new object[] { first.Url, first.FileName, first.Incomingfolder, first.Size, first.YnNpbLwV7Z(), first.Password, first.PageUrl, first.Priority, first.l7TpuPckjt(), first.UrlProtected, first.State });
+                new object[] { first.Url, first.FileName, first.Incomingfolder, first.Size, first.GetSiteType(), first.Password, first.PageUrl, first.Priority, first.GetCategory(), first.UrlProtected, first.State });
             Assert.Equal("DownloaderHttp", first.GetType().Name);
             Assert.Equal(DownloadState.Complete, loaded[1].State);
         }

@@ -83,7 +83,7 @@ namespace Tests
         {
             string url = TestHost.Server.Add(200000, true);
             Downloader download = TestHost.Start(url);
-            TestHost.WaitFor(() => download.iuspGnh3Hs() > 0);
+            TestHost.WaitFor(() => download.GetReceivedBytes() > 0);
 
             TestHost.Core.StopActiveDownloads();
             Assert.Equal(DownloadState.None, download.State);
@@ -125,9 +125,9 @@ namespace Tests
 
             Assert.Equal(new[] { entry }, core.FindDownloadsByName("^lookup-").ToArray());
             Assert.Same(entry, core.FindDownloadByHash((uint)url.GetHashCode()));
-            Assert.Equal(10, entry.iuspGnh3Hs());
+            Assert.Equal(10, entry.GetReceivedBytes());
             core.RemovePartialFile(part.ToUpper());
-            Assert.Equal(0, entry.iuspGnh3Hs());
+            Assert.Equal(0, entry.GetReceivedBytes());
         }
 
         [Fact]

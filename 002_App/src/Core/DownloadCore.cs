@@ -115,11 +115,11 @@ namespace Core
                         }
                         else
                         {
-                            downloadedBytes += (ulong)download.iuspGnh3Hs();
+                            downloadedBytes += (ulong)download.GetReceivedBytes();
                         }
                         if (download.State == DownloadState.Downloading)
                         {
-                            speed += download.xOIpVLABie();
+                            speed += download.GetSpeed();
                         }
                     }
                 }
@@ -401,7 +401,7 @@ namespace Core
             if (downloader != null)
             {
                 string tosLink = downloader.GetTOSLink();
-                if (Torvobex.Utils.I9VVi6oOks(downloader.YnNpbLwV7Z(), tosLink))
+                if (Torvobex.Utils.I9VVi6oOks(downloader.GetSiteType(), tosLink))
                 {
 
                     if ((link != null) && (downloader != null))
@@ -504,7 +504,7 @@ namespace Core
             // Goes in group order, not list order.
             foreach (Downloader download in downloadGroups.GetAllDownloads())
             {
-                download.LreprR4VLg();
+                download.Stop();
             }
         }
 
@@ -670,7 +670,7 @@ namespace Core
         }
        
         /// <summary>
-        /// Compares site type (YnNpbLwV7Z) by exact string. No null check on entries; a failure
+        /// Compares site type (GetSiteType) by exact string. No null check on entries; a failure
         /// returns the full count and blocks new starts.
         /// </summary>
         public int CountActiveForSite(string site)
@@ -686,9 +686,9 @@ namespace Core
 
                         if (download.State == DownloadState.Downloading || download.State == DownloadState.Waiting || download.State == DownloadState.GettingLink)
                         {
-                            if (download.YnNpbLwV7Z() != null)
+                            if (download.GetSiteType() != null)
                             {
-                                if (download.YnNpbLwV7Z() == site)
+                                if (download.GetSiteType() == site)
                                 {
                                     active++;
                                 }
@@ -850,7 +850,7 @@ namespace Core
         }
 
         /// <summary>
-        /// Calls a2ppk4QW4O on every other queued, idle or failed entry that shares the path, then
+        /// Calls MarkInterchangeableCompleted on every other queued, idle or failed entry that shares the path, then
         /// logs how many were found. Works on a copy so the lock is not held during those calls.
         /// </summary>
         public void ResetDuplicateDownloads(Downloader download)
@@ -871,7 +871,7 @@ namespace Core
                         {
                             if (other.GetFilePath().ToLower() == download.GetFilePath().ToLower())
                             {
-                                other.a2ppk4QW4O();
+                                other.MarkInterchangeableCompleted();
                                 count++;
                             }
                         }
@@ -908,7 +908,7 @@ namespace Core
 
                         if (other.GetFilePath().ToLower() == download.GetFilePath().ToLower())
                         {
-                            other.CuDpT0hYCQ(args);
+                            other.UpdateProgress(args);
                             count++;
                         }
 
@@ -1011,12 +1011,12 @@ namespace Core
                                 {
 
 
-                                    int activeForSite = CountActiveForSite(download.YnNpbLwV7Z());
+                                    int activeForSite = CountActiveForSite(download.GetSiteType());
                                     int maxPerSite = Torvobex.TheConfig.Instance.Config.GetInt("ConcurrentDownloadsPerSite");
 
                                     if (activeForSite < maxPerSite)
                                     {
-                                        if (CountActiveForSite(download.YnNpbLwV7Z()) < download.GetMaxDownloads() || (download.IsPremiun && CountActiveForSite(download.YnNpbLwV7Z()) < download.GetMaxPremiumDownloads()))
+                                        if (CountActiveForSite(download.GetSiteType()) < download.GetMaxDownloads() || (download.IsPremiun && CountActiveForSite(download.GetSiteType()) < download.GetMaxPremiumDownloads()))
                                         {
 
                                             bool canStart = false;
@@ -1045,7 +1045,7 @@ namespace Core
                                                     // has a download that was started.
                                                     waitingByHoster.Remove(download.Hoster);
 
-                                                    download.tl2VhZLkWs();
+                                                    download.Start();
                                                     Thread.Sleep(1000);
                                                     break;
                                                 }
@@ -1099,7 +1099,7 @@ namespace Core
 
                     // Second stage, for parked downloads. Within each hoster, pick the candidate
                     // whose same-path entries give the highest score. A candidate's score is the
-                    // lowest d43piD9Y2E() among its entries, or -100 (excluded) if any entry is
+                    // lowest GetWaitSeconds() among its entries, or -100 (excluded) if any entry is
                     // Downloading or Complete. Only the first hoster that yields a candidate
                     // starts one, then the pass ends.
                     if (CountActiveDownloads() < Torvobex.TheConfig.Instance.Config.GetInt("ConcurrentDownloads"))
@@ -1136,9 +1136,9 @@ namespace Core
                                         break;
 
                                     }
-                                    if (score > duplicate.d43piD9Y2E())
+                                    if (score > duplicate.GetWaitSeconds())
                                     {
-                                        score = duplicate.d43piD9Y2E();
+                                        score = duplicate.GetWaitSeconds();
                                     }
 
                                 }
@@ -1155,7 +1155,7 @@ namespace Core
                             }
                             if (best != null)
                             {
-                                best.tl2VhZLkWs();
+                                best.Start();
                                 Thread.Sleep(1000);
                                 break;
                             }
@@ -1487,7 +1487,7 @@ namespace Core
 
                                 property = document.CreateElement("property");
                                 attribute = document.CreateAttribute("Type");
-                                attribute.Value = download.YnNpbLwV7Z();
+                                attribute.Value = download.GetSiteType();
                                 property.Attributes.Append(attribute);
                                 task.AppendChild(property);
 
@@ -1533,11 +1533,11 @@ namespace Core
                                     task.AppendChild(property);
                                 }
 
-                                if (download.l7TpuPckjt() != null && download.l7TpuPckjt().Length > 0)
+                                if (download.GetCategory() != null && download.GetCategory().Length > 0)
                                 {
                                     property = document.CreateElement("property");
                                     attribute = document.CreateAttribute("Category");
-                                    attribute.Value = download.l7TpuPckjt();
+                                    attribute.Value = download.GetCategory();
                                     property.Attributes.Append(attribute);
                                     task.AppendChild(property);
                                 }
@@ -1618,7 +1618,7 @@ namespace Core
                 // Only entries in the None state are started.
                 if (download.State == DownloadState.None)
                 {
-                    download.i07pdnqv6x();
+                    download.Queue();
                 }
             }
         }
@@ -1695,7 +1695,7 @@ namespace Core
 
         /// <summary>
         /// Finds an unfinished, non-active entry whose path plus ".part" equals partFile, ignoring
-        /// case, and calls E8CpsZLf9N on it. All such entries are handled.
+        /// case, and calls ResetProgress on it. All such entries are handled.
         /// </summary>
         public void RemovePartialFile(string partFile)
         {
@@ -1715,7 +1715,7 @@ namespace Core
                     {
                         if (download.GetFilePath().ToLower() + ".part" == partFile.ToLower())
                         {
-                            download.E8CpsZLf9N();
+                            download.ResetProgress();
                             continue;
                         }
                     }

@@ -39,7 +39,7 @@ namespace Torvobex
                 case GroupBy.Hoster:
                     return download.Hoster ?? "";
                 case GroupBy.Category:
-                    return download.l7TpuPckjt() ?? "";
+                    return download.GetCategory() ?? "";
                 default:
                     return "";
             }

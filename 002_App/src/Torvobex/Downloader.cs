@@ -102,33 +102,33 @@ namespace Torvobex
         /// <summary>
         /// The link's site type: saved as Type, and the key of the site's limits and terms.
         /// </summary>
-        public string YnNpbLwV7Z() { return type; }
+        public string GetSiteType() { return type; }
 
         /// <summary>
         /// The link's category.
         /// </summary>
-        public string l7TpuPckjt() { return category; }
+        public string GetCategory() { return category; }
 
         /// <summary>
         /// Bytes on disk so far.
         /// </summary>
-        public long iuspGnh3Hs() { return received; }
+        public long GetReceivedBytes() { return received; }
 
         /// <summary>
         /// Current speed in kB/s.
         /// </summary>
-        public double xOIpVLABie() { return speed; }
+        public double GetSpeed() { return speed; }
 
         /// <summary>
         /// Seconds left of a wait that the site imposes, 0 when not waiting. A plain link never
         /// waits.
         /// </summary>
-        public virtual int d43piD9Y2E() { return 0; }
+        public virtual int GetWaitSeconds() { return 0; }
 
         /// <summary>
         /// Starts the transfer on its own thread (the scheduler's call).
         /// </summary>
-        public void tl2VhZLkWs()
+        public void Start()
         {
             Abort();
             abortRequested = false;
@@ -142,7 +142,7 @@ namespace Torvobex
         /// <summary>
         /// Queues an idle (None) entry again.
         /// </summary>
-        public void i07pdnqv6x()
+        public void Queue()
         {
             if (State == DownloadState.None)
             {
@@ -153,7 +153,7 @@ namespace Torvobex
         /// <summary>
         /// Ends a running transfer at program stop, keeping the ".part" file and the state as saved.
         /// </summary>
-        public void LreprR4VLg()
+        public void Stop()
         {
             Abort();
         }
@@ -161,7 +161,7 @@ namespace Torvobex
         /// <summary>
         /// Marks the entry Complete because another entry with the same path completed.
         /// </summary>
-        public void a2ppk4QW4O()
+        public void MarkInterchangeableCompleted()
         {
             CompletedDate = DateTime.Now;
             SetState(DownloadState.Complete);
@@ -170,7 +170,7 @@ namespace Torvobex
         /// <summary>
         /// Shows progress taken over from an entry with the same path.
         /// </summary>
-        public void CuDpT0hYCQ(MyDownloadProgressChangedEventArgs args)
+        public void UpdateProgress(MyDownloadProgressChangedEventArgs args)
         {
             received = args.BytesReceived;
             Size = (ulong)args.TotalBytesToReceive;
@@ -180,7 +180,7 @@ namespace Torvobex
         /// <summary>
         /// The ".part" file is gone: progress goes back to 0.
         /// </summary>
-        public void E8CpsZLf9N()
+        public void ResetProgress()
         {
             received = 0;
             DownloadCore.GetInstance().RaiseDownloadUpdated(this);

@@ -63,9 +63,9 @@ namespace BitDownloader.Model
 			if (downloader.State == DownloadState.Complete) {
 				Progress = 100;
 			} else {
-				Progress = downloader.Size > 0 ? (int)(downloader.iuspGnh3Hs() * 100 / (long)downloader.Size) : 0;
+				Progress = downloader.Size > 0 ? (int)(downloader.GetReceivedBytes() * 100 / (long)downloader.Size) : 0;
 			}
-			Speed = (int)(downloader.xOIpVLABie() * 1000d);
+			Speed = (int)(downloader.GetSpeed() * 1000d);
 		}
 	}
 }
