@@ -74,10 +74,10 @@ namespace Tests
         [Fact]
         public void TermsRuleNeedsNoTermsOrAcceptance()
         {
-            Assert.True(Utils.I9VVi6oOks("NoTerms", null));
-            Assert.False(Utils.I9VVi6oOks("WithTerms", "http://terms"));
+            Assert.True(Utils.AreTermsAccepted("NoTerms", null));
+            Assert.False(Utils.AreTermsAccepted("WithTerms", "http://terms"));
             TheConfig.Instance.Config.SetProperty("TOS_WithTerms", true);
-            Assert.True(Utils.I9VVi6oOks("WithTerms", "http://terms"));
+            Assert.True(Utils.AreTermsAccepted("WithTerms", "http://terms"));
         }
     }
 }

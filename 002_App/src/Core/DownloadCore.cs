@@ -256,7 +256,7 @@ namespace Core
             {
                 if (existingLink.Url == link.Link)
                 {
-                    string s = Translations.AxFJbWDNYT()["ALREADYDOWN"];
+                    string s = Translations.GetInstance()["ALREADYDOWN"];
                     // The translated text may or may not have a {0} placeholder. Without one, the
                     // name is added at the end; with one, it is passed as a format argument.
                     if (!s.Contains("{0}"))
@@ -401,7 +401,7 @@ namespace Core
             if (downloader != null)
             {
                 string tosLink = downloader.GetTOSLink();
-                if (Torvobex.Utils.I9VVi6oOks(downloader.GetSiteType(), tosLink))
+                if (Torvobex.Utils.AreTermsAccepted(downloader.GetSiteType(), tosLink))
                 {
 
                     if ((link != null) && (downloader != null))
@@ -449,7 +449,7 @@ namespace Core
 
             LoadUnrestrictSites();
 
-            Torvobex.Utils.CpHVuMNALw();
+            Torvobex.Utils.CreateFolders();
             
 
             LoadDefaultLinkList();
@@ -879,7 +879,7 @@ namespace Core
                 }
                 if (count > 0)
                 {
-                    Torvobex.Log.Instance.DoLog(Log.LogImportance.Minimal, Translations.AxFJbWDNYT().KmSJxA6r7Y("INTERCHANGEABLECOMPLETED", new string[] { count.ToString(), download.FileName }));
+                    Torvobex.Log.Instance.DoLog(Log.LogImportance.Minimal, Translations.GetInstance().Format("INTERCHANGEABLECOMPLETED", new string[] { count.ToString(), download.FileName }));
                 }
             }
             catch
@@ -1305,7 +1305,7 @@ namespace Core
                                         link.FileName = property.Attributes.Item(0).Value;
                                         break;
                                     case "State":
-                                        link.DownloadState = Torvobex.Utils.hEvVZmRp1W(property.Attributes.Item(0).Value);
+                                        link.DownloadState = Torvobex.Utils.ParseState(property.Attributes.Item(0).Value);
                                         break;
                                     case "Size":
                                         try
@@ -1463,7 +1463,7 @@ namespace Core
 
                                 property = document.CreateElement("property");
                                 attribute = document.CreateAttribute("State");
-                                attribute.Value = Torvobex.Utils.GEfVUYalCq(download.State);
+                                attribute.Value = Torvobex.Utils.StateToString(download.State);
                                 property.Attributes.Append(attribute);
                                 task.AppendChild(property);
 

@@ -16,7 +16,7 @@ namespace Torvobex
         /// <summary>
         /// Returns the English table, read on first use.
         /// </summary>
-        public static Translations AxFJbWDNYT()
+        public static Translations GetInstance()
         {
             if (english == null)
             {
@@ -42,7 +42,7 @@ namespace Torvobex
         /// <summary>
         /// The text for the key with its {0}, {1}... placeholders filled from args.
         /// </summary>
-        public string KmSJxA6r7Y(string key, string[] args)
+        public string Format(string key, string[] args)
         {
             return string.Format(this[key], args);
         }

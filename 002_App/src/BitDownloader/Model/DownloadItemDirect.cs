@@ -59,7 +59,7 @@ namespace BitDownloader.Model
 		public void Update(Downloader downloader)
 		{
 			FileName = downloader.FileName;
-			State = Utils.GEfVUYalCq(downloader.State);
+			State = Utils.StateToString(downloader.State);
 			if (downloader.State == DownloadState.Complete) {
 				Progress = 100;
 			} else {
