@@ -416,7 +416,7 @@ namespace Core
                         }
                         if (downloadGroups != null)
                         {
-                            downloadGroups.LbREtAtK55(downloader);
+                            downloadGroups.Add(downloader);
                         }
                         // Saved only for user adds; a load saves nothing per entry.
                         if (!loading)
@@ -1198,7 +1198,7 @@ namespace Core
             }
 
             
-            downloadGroups.nItEHFmtfU(download);
+            downloadGroups.Remove(download);
 
             if (DownloadRemoved != null)
             {
@@ -1225,7 +1225,7 @@ namespace Core
 
 
             List<Downloader> grouped = new List<Downloader>(result);
-            downloadGroups.V3wE0w2OJ4(grouped);
+            downloadGroups.Load(grouped);
         }
 
         public void LoadLinkListFrom(string path)
@@ -1603,7 +1603,7 @@ namespace Core
             {
                 snapshot = new List<Downloader>(downloads);
             }
-            instance.downloadGroups.T79EyLZWv9(snapshot, groupBy);
+            instance.downloadGroups.Regroup(snapshot, groupBy);
         }
 
         public void StartQueuedDownloads()

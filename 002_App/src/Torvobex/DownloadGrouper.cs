@@ -60,14 +60,14 @@ namespace Torvobex
         /// <summary>
         /// Builds the groups from the loaded list, keeping its order.
         /// </summary>
-        public void V3wE0w2OJ4(List<Downloader> downloads)
+        public void Load(List<Downloader> downloads)
         {
             lock (groups)
             {
                 groups.Clear();
                 foreach (Downloader download in downloads)
                 {
-                    LbREtAtK55(download);
+                    Add(download);
                 }
             }
         }
@@ -75,7 +75,7 @@ namespace Torvobex
         /// <summary>
         /// Adds the download at the end of its group.
         /// </summary>
-        public void LbREtAtK55(Downloader download)
+        public void Add(Downloader download)
         {
             lock (groups)
             {
@@ -95,7 +95,7 @@ namespace Torvobex
         /// <summary>
         /// Removes the download; a group left empty goes.
         /// </summary>
-        public void nItEHFmtfU(Downloader download)
+        public void Remove(Downloader download)
         {
             lock (groups)
             {
@@ -149,12 +149,12 @@ namespace Torvobex
         /// <summary>
         /// Groups the list again by another key.
         /// </summary>
-        public void T79EyLZWv9(List<Downloader> downloads, GroupBy groupBy)
+        public void Regroup(List<Downloader> downloads, GroupBy groupBy)
         {
             lock (groups)
             {
                 this.groupBy = groupBy;
-                V3wE0w2OJ4(downloads);
+                Load(downloads);
             }
         }
     }
