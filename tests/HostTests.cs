@@ -75,7 +75,7 @@ namespace Tests
             TheConfig.Instance.ShutDownPending = true;
             Thread run = new Thread(hub.Run);
             run.Start();
-            hub.GetMainViewModel().rUhWRcYnii();
+            hub.GetMainViewModel().RunMaintenance();
             AppDomain.CurrentDomain.SetData("ended", run.Join(30000));
         }
 

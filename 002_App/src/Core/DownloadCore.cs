@@ -462,7 +462,7 @@ namespace Core
             {
                 clicknLoad = new ClicknLoadService();
               
-                clicknLoad.UY0VtvDJg9();
+                clicknLoad.Start();
 
             }
 
@@ -479,7 +479,7 @@ namespace Core
 
             if (clicknLoad != null)
             {
-                clicknLoad.p2eVEAbhmv();
+                clicknLoad.Stop();
             }
 
             if (stopRequested)
@@ -514,12 +514,12 @@ namespace Core
         /// </summary>
         public void StartClicknLoad()
         {
-            clicknLoad.UY0VtvDJg9();
+            clicknLoad.Start();
         }
 
         public void StopClicknLoad()
         {
-            clicknLoad.p2eVEAbhmv();
+            clicknLoad.Stop();
         }
 
 
@@ -534,11 +534,11 @@ namespace Core
             if (clicknLoadEnabled && clicknLoad == null)
             {
                 clicknLoad = new ClicknLoadService();
-                clicknLoad.UY0VtvDJg9();
+                clicknLoad.Start();
             }
             if (!clicknLoadEnabled && clicknLoad != null)
             {
-                clicknLoad.p2eVEAbhmv();
+                clicknLoad.Stop();
                 clicknLoad = null;
             }
             if (UnrestrictSites != null)
@@ -950,7 +950,7 @@ namespace Core
                     if (maintenanceTick >= 300)
                     {
                         maintenanceTick = 0;
-                        ServiceLocator.ServiceHub.GetInstance().GetMainViewModel().rUhWRcYnii();
+                        ServiceLocator.ServiceHub.GetInstance().GetMainViewModel().RunMaintenance();
                     }
 
                     IOrderedEnumerable<Downloader> ordered;
@@ -1169,7 +1169,7 @@ namespace Core
                         pendingTick = 0;
                         if (hasPending)
                         {
-                            SpeedLimiter.cbgJSVvakv(1);
+                            SpeedLimiter.SetExecutionState(1);
                         }
 
                     }
@@ -1657,7 +1657,7 @@ namespace Core
 
         /// <summary>
         /// Only the browser forms are removed from the registry here. A FormCaptcha stays
-        /// registered after m6xiqZaoE4 and must be removed elsewhere.
+        /// registered after Submit and must be removed elsewhere.
         /// </summary>
         public void SubmitCaptcha(Downloader download)
         {
@@ -1671,21 +1671,21 @@ namespace Core
                 {
 
 
-                    ((captchaForm as FormCaptcha)).m6xiqZaoE4();
+                    ((captchaForm as FormCaptcha)).Submit();
 
                     return;
                 }
 
                 if (captchaForm is FormCaptchaBrowser)
                 {
-                    ((captchaForm as FormCaptchaBrowser)).q0DMLPwMwn();
+                    ((captchaForm as FormCaptchaBrowser)).Submit();
                     UnregisterCaptchaForm(download);
                     return;
                 }
 
                 if (captchaForm is FormCaptchaBrowserV2)
                 {
-                    ((captchaForm as FormCaptchaBrowserV2)).wBiMewJpU9();
+                    ((captchaForm as FormCaptchaBrowserV2)).Submit();
                     UnregisterCaptchaForm(download);
                     return;
                 }

@@ -20,7 +20,7 @@ namespace Torvobex
         /// <summary>
         /// Starts listening on 127.0.0.1:9666.
         /// </summary>
-        public void UY0VtvDJg9()
+        public void Start()
         {
             listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:9666/");
@@ -33,7 +33,7 @@ namespace Torvobex
         /// <summary>
         /// Stops listening and frees the port.
         /// </summary>
-        public void p2eVEAbhmv()
+        public void Stop()
         {
             if (listener != null)
             {

@@ -12,7 +12,7 @@ namespace Torvobex
         /// Passes the flags to Windows' SetThreadExecutionState (1 keeps the machine from
         /// sleeping). Where that call does not exist it does nothing.
         /// </summary>
-        public static void cbgJSVvakv(int flags)
+        public static void SetExecutionState(int flags)
         {
             try
             {

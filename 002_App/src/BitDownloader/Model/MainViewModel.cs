@@ -26,7 +26,7 @@ namespace BitDownloader.Model
 		/// <summary>
 		/// The scheduler's 30-second upkeep: lets a pending shutdown go ahead.
 		/// </summary>
-		public void rUhWRcYnii()
+		public void RunMaintenance()
 		{
 			Core.DownloadCore.GetInstance().CheckShutdownReady();
 		}

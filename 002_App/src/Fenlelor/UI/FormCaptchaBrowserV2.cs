@@ -10,7 +10,7 @@ namespace Fenlelor.UI
 		/// <summary>
 		/// The captcha was submitted: closes the form with an OK result.
 		/// </summary>
-		public void wBiMewJpU9()
+		public void Submit()
 		{
 			DialogResult = DialogResult.OK;
 			Close();
