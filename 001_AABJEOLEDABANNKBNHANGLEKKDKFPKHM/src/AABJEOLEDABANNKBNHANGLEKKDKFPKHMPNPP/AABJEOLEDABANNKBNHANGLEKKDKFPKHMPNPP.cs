@@ -3,7 +3,7 @@ namespace AABJEOLEDABANNKBNHANGLEKKDKFPKHMPNPP {
 /// Holds one name and one value as given. Both fields start null and nothing here checks, trims or
 /// copies them, so readers must allow for null or empty text.
 /// </summary>
-internal class NameValueEntry : MOOBBJCFFKMBAMDFGAKGOPPHPBPIOFDOANMB {
+internal class NameValueEntry : Entry {
 private string name;
 private string value;
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -37,7 +37,7 @@ IFILCKNFNOFKLCOOLIGGBALHPALNNFLKFKLC.KAHLFFCLNBDHOOEMBMNJCPIJCAIPEHGLJFJF.JDCPMD
 /// This has the same shape as NameValueEntry, but it is a separate type. Code that checks for one
 /// kind will not match the other, so the two cannot be swapped even though their members match.
 /// </summary>
-internal class LabelValueEntry : MOOBBJCFFKMBAMDFGAKGOPPHPBPIOFDOANMB {
+internal class LabelValueEntry : Entry {
 private string name;
 private string value;
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -71,40 +71,40 @@ IFILCKNFNOFKLCOOLIGGBALHPALNNFLKFKLC.KAHLFFCLNBDHOOEMBMNJCPIJCAIPEHGLJFJF.JDCPMD
 /// three, so any of them may be null until a setter runs. Callers must check before invoking a
 /// predicate or reading the entry.
 /// </summary>
-internal class EntryRule : JFCAIIOKLHBEKOKJJAHONAJFFOCMGGFMFOEO {
-private System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.DMJHBPBOCLIPMNFDCIHCKLDLBMHPALMKDFPC> firstPredicate;
-private System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.DMJHBPBOCLIPMNFDCIHCKLDLBMHPALMKDFPC> secondPredicate;
-private MOOBBJCFFKMBAMDFGAKGOPPHPBPIOFDOANMB entry;
+internal class EntryRule : Rule {
+private System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> firstPredicate;
+private System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> secondPredicate;
+private Entry entry;
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 [System.Runtime.CompilerServices.SpecialName]
-public System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.DMJHBPBOCLIPMNFDCIHCKLDLBMHPALMKDFPC> GetFirstPredicate() {
+public System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> GetFirstPredicate() {
 return firstPredicate;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 [System.Runtime.CompilerServices.SpecialName]
-public void SetFirstPredicate(System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.DMJHBPBOCLIPMNFDCIHCKLDLBMHPALMKDFPC> value) {
+public void SetFirstPredicate(System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> value) {
 // Stores the delegate reference without invoking it. Nothing here says in what order, or how, the
 // two tests are combined.
 firstPredicate = value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 [System.Runtime.CompilerServices.SpecialName]
-public System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.DMJHBPBOCLIPMNFDCIHCKLDLBMHPALMKDFPC> GetSecondPredicate() {
+public System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> GetSecondPredicate() {
 return secondPredicate;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 [System.Runtime.CompilerServices.SpecialName]
-public void SetSecondPredicate(System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.DMJHBPBOCLIPMNFDCIHCKLDLBMHPALMKDFPC> value) {
+public void SetSecondPredicate(System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> value) {
 secondPredicate = value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 [System.Runtime.CompilerServices.SpecialName]
-public MOOBBJCFFKMBAMDFGAKGOPPHPBPIOFDOANMB GetEntry() {
+public Entry GetEntry() {
 return entry;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 [System.Runtime.CompilerServices.SpecialName]
-public void SetEntry(MOOBBJCFFKMBAMDFGAKGOPPHPBPIOFDOANMB value) {
+public void SetEntry(Entry value) {
 // The entry is typed as the shared base, so either entry kind can be attached to a rule.
 entry = value;
 }

@@ -2,6 +2,6 @@ namespace EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD {
 /// <summary>
 /// The candidate that an EntryRule's predicates test; it has no members.
 /// </summary>
-internal class DMJHBPBOCLIPMNFDCIHCKLDLBMHPALMKDFPC {
+internal class Candidate {
 }
 }

@@ -2,6 +2,6 @@ namespace AABJEOLEDABANNKBNHANGLEKKDKFPKHMPNPP {
 /// <summary>
 /// The base of EntryRule; it has no members.
 /// </summary>
-internal class JFCAIIOKLHBEKOKJJAHONAJFFOCMGGFMFOEO {
+internal class Rule {
 }
 }

@@ -2,6 +2,6 @@ namespace AABJEOLEDABANNKBNHANGLEKKDKFPKHMPNPP {
 /// <summary>
 /// The shared base of NameValueEntry and LabelValueEntry; it has no members.
 /// </summary>
-internal class MOOBBJCFFKMBAMDFGAKGOPPHPBPIOFDOANMB {
+internal class Entry {
 }
 }
