@@ -314,13 +314,13 @@ namespace Core
                         {
 
                             bool cancel;
-                            bool useExisting;
-                            bool skipCheck;
-                            bool rememberChoice;
+                            bool cancelOther;
+                            bool interchangeable;
+                            bool allInterchangeable;
                             // Second argument false means a conflict with a listed download. The
-                            // handler fills cancel, use-existing, skip-check and remember flags
-                            // through out parameters.
-                            LinkChecking.Invoke(link, false, out cancel, out useExisting, out skipCheck, out rememberChoice);
+                            // handler fills the cancel, cancel-other, interchangeable and
+                            // all-interchangeable flags through out parameters.
+                            LinkChecking.Invoke(link, false, out cancel, out cancelOther, out interchangeable, out allInterchangeable);
 
 
 
@@ -328,21 +328,20 @@ namespace Core
                             {
                                 return null;
                             }
-                            if (useExisting)
+                            if (cancelOther)
                             {
-                                // The listed entry is stopped (the handler's cancelOther) and stays
-                                // listed. Control then falls through to the file-exists check and,
-                                // if it passes, to creating the new downloader.
+                                // The listed entry is stopped and stays listed. Control then falls
+                                // through to the file-exists check and, if it passes, to creating
+                                // the new downloader.
                                 existing.Cancel();
 
                             }
                             else
                             {
-                                bool skipAgain = skipCheck;
                                 // Once remembered, the choice stays set in the caller's variable
                                 // through ref, so later links in the same batch get it.
-                                applyToAll = applyToAll || rememberChoice;
-                                return AddDownload(link, loading, skipAgain, ref applyToAll);
+                                applyToAll = applyToAll || allInterchangeable;
+                                return AddDownload(link, loading, interchangeable, ref applyToAll);
 
                             }
 

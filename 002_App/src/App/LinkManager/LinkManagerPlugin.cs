@@ -50,8 +50,8 @@ namespace App.LinkManager
 		private void OnLinkDetected(NotificationMessage<LinkInfo> message)
 		{
 			if (message.Notification == "LinkDetected" && autoStartDetected) {
-				bool duplicate = false;
-				TryStartDownload(message.Content, ref duplicate);
+				bool applyToAll = false;
+				TryStartDownload(message.Content, ref applyToAll);
 			}
 		}
 
@@ -72,9 +72,9 @@ namespace App.LinkManager
 			}
 		}
 
-		private void OnLinkChecking(LinkInfo link, bool isLast, out bool accept, out bool ignore, out bool overwrite, out bool skip)
+		private void OnLinkChecking(LinkInfo link, bool fileExists, out bool cancelDownload, out bool cancelOther, out bool interchangeable, out bool allInterchangeable)
 		{
-			LinkDialogs.LinkDialogHelper.ShowLinkCheckDialog(link, isLast, out accept, out ignore, out overwrite, out skip);
+			LinkDialogs.LinkDialogHelper.ShowLinkCheckDialog(link, fileExists, out cancelDownload, out cancelOther, out interchangeable, out allInterchangeable);
 		}
 
 		private void OnCaptchaRemoved(CaptchaItem captcha)
@@ -195,7 +195,7 @@ namespace App.LinkManager
 			return accepted;
 		}
 
-		internal bool TryStartDownload(LinkInfo link, ref bool duplicate, bool select = false)
+		internal bool TryStartDownload(LinkInfo link, ref bool applyToAll, bool select = false)
 		{
 			// A null link fails here, before link.Link is read below.
 			if (!EnsureTermsAccepted(link)) {
@@ -206,7 +206,7 @@ namespace App.LinkManager
 				// the event is raised during that call.
 				pendingSelectLinks.Add(link.Link);
 			}
-			Downloader downloader = Core.DownloadCore.GetInstance().AddDownload(link, false, false, ref duplicate);
+			Downloader downloader = Core.DownloadCore.GetInstance().AddDownload(link, false, false, ref applyToAll);
 			if (downloader != null) {
 				downloader.Password = link.Password;
 			}
@@ -258,9 +258,9 @@ namespace App.LinkManager
 			}
 		}
 
-		public SortedDictionary<string, KeyValuePair<string, int>> GetSiteNames(bool includeFree, bool includeVideo, bool includeUnrestrict = true)
+		public SortedDictionary<string, KeyValuePair<string, int>> GetSiteNames(bool premiumOnly, bool includeUnrestrictors, bool includeDownloaders = true)
 		{
-			return Core.DownloadCore.GetInstance().GetSiteNames(includeFree, includeVideo, includeUnrestrict);
+			return Core.DownloadCore.GetInstance().GetSiteNames(premiumOnly, includeUnrestrictors, includeDownloaders);
 		}
 
 		public override void ResumeService()
