@@ -3,5 +3,5 @@ namespace CaptchaCallbacks
     /// <summary>
     /// Called with the CaptchaItem that needs handling.
     /// </summary>
-    internal delegate void CaptchaHandler(Torvobex.CaptchaItem down);
+    internal delegate void CaptchaHandler(Torvobex.CaptchaItem captcha);
 }

@@ -158,7 +158,6 @@ namespace Core
                 return;
             }
 
-            Type sitesType = sitesAssembly.GetType("DownloadLib.DownloadSites");
             // CreateInstance returns null when the type is absent; DownloadSites then stays null
             // and later calls to it will throw.
             object sites = sitesAssembly.CreateInstance("DownloadLib.DownloadSites");
@@ -1223,8 +1222,7 @@ namespace Core
 
 
 
-            List<Downloader> grouped = new List<Downloader>(result);
-            downloadGroups.Load(grouped);
+            downloadGroups.Load(result);
         }
 
         public void LoadLinkListFrom(string path)
@@ -1670,21 +1668,21 @@ namespace Core
                 {
 
 
-                    ((captchaForm as FormCaptcha)).Submit();
+                    (captchaForm as FormCaptcha).Submit();
 
                     return;
                 }
 
                 if (captchaForm is FormCaptchaBrowser)
                 {
-                    ((captchaForm as FormCaptchaBrowser)).Submit();
+                    (captchaForm as FormCaptchaBrowser).Submit();
                     UnregisterCaptchaForm(download);
                     return;
                 }
 
                 if (captchaForm is FormCaptchaBrowserV2)
                 {
-                    ((captchaForm as FormCaptchaBrowserV2)).Submit();
+                    (captchaForm as FormCaptchaBrowserV2).Submit();
                     UnregisterCaptchaForm(download);
                     return;
                 }

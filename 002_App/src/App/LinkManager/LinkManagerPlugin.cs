@@ -94,7 +94,7 @@ namespace App.LinkManager
 
 		private void OnDownloadUpdated(Downloader downloader)
 		{
-			DownloadItemDirect item = ( DownloadItemDirect )ServiceLocator.ServiceHub.GetInstance().GetDownloadList().FindItem(downloader.UID);
+			DownloadItemDirect item = ServiceLocator.ServiceHub.GetInstance().GetDownloadList().FindItem(downloader.UID);
 			if (item != null) {
 				item.Update(downloader);
 			}
@@ -188,7 +188,7 @@ namespace App.LinkManager
 			bool accepted = false;
 			// A refusal is not saved, so the user is asked again on the next attempt.
 			if (LinkDialogs.LinkDialogHelper.ConfirmTermsOfService(link.Type, tosLink)) {
-				TheConfig.Instance.Config.SetProperty("TOS_" + link.Type, ( object )true);
+				TheConfig.Instance.Config.SetProperty("TOS_" + link.Type, true);
 				TheConfig.Instance.Config.SaveProperties();
 				accepted = true;
 			}
