@@ -7,22 +7,18 @@ internal class NameValueEntry : Entry {
 private string name;
 private string value;
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public string GetName() {
 return name;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public void SetName(string value) {
 name = value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public string GetValue() {
 return value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public void SetValue(string value) {
 // The parameter has the same name as the field, so "this." is required. Without it the parameter
 // would be assigned to itself and the stored value would never change.
@@ -41,22 +37,18 @@ internal class LabelValueEntry : Entry {
 private string name;
 private string value;
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public string GetName() {
 return name;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public void SetName(string value) {
 name = value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public string GetValue() {
 return value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public void SetValue(string value) {
 // "this." is required here for the same reason: the parameter would otherwise hide the field.
 this.value = value;
@@ -76,34 +68,28 @@ private System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> firstPr
 private System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> secondPredicate;
 private Entry entry;
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> GetFirstPredicate() {
 return firstPredicate;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public void SetFirstPredicate(System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> value) {
 // Stores the delegate reference without invoking it. Nothing here says in what order, or how, the
 // two tests are combined.
 firstPredicate = value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> GetSecondPredicate() {
 return secondPredicate;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public void SetSecondPredicate(System.Predicate<EDPEHJFIPGEHADFBCPBLMMIDDKODHMBALLCD.Candidate> value) {
 secondPredicate = value;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public Entry GetEntry() {
 return entry;
 }
 [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-[System.Runtime.CompilerServices.SpecialName]
 public void SetEntry(Entry value) {
 // The entry is typed as the shared base, so either entry kind can be attached to a rule.
 entry = value;
